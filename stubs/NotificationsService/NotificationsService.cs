@@ -4,6 +4,7 @@
 using System;
 using System.Threading.Tasks;
 using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Connections.Features;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.SignalR;
 using Microsoft.Extensions.DependencyInjection;
@@ -23,12 +24,13 @@ namespace NotificationsService
       var expectedAuthorization = $"Bearer {app.Configuration["token"]}";
       app.Use(async (context, next) =>
       {
-        if (context.Request.Headers.Authorization != expectedAuthorization)
-        {
+        // While stopping it takes no new connection, so a client reconnects to the next start.
+        if (app.Lifetime.ApplicationStopping.IsCancellationRequested)
+          context.Response.StatusCode = StatusCodes.Status503ServiceUnavailable;
+        else if (context.Request.Headers.Authorization != expectedAuthorization)
           context.Response.StatusCode = StatusCodes.Status401Unauthorized;
-          return;
-        }
-        await next();
+        else
+          await next();
       });
       app.MapHub<NotificationsHub>("/notifications");
       return app;
@@ -39,8 +41,10 @@ namespace NotificationsService
   {
     public override Task OnConnectedAsync()
     {
+      // The format is Binary over MessagePack and Text over JSON.
       var query = Context.GetHttpContext().Request.Query;
-      Console.WriteLine($"connected: clientId={query["clientId"]} cache={query["cache"]}");
+      var format = Context.Features.Get<ITransferFormatFeature>().ActiveFormat;
+      Console.WriteLine($"connected: clientId={query["clientId"]} cache={query["cache"]} format={format}");
       return base.OnConnectedAsync();
     }
 
@@ -53,9 +57,10 @@ namespace NotificationsService
     }
 
     /// <summary>
-    /// Calls the caller back with "Pong", which has no arguments.
+    /// Calls the caller back with "Pong", which has no arguments. The client always sends one
+    /// argument, so it is taken and left unused.
     /// </summary>
-    public Task Ping()
+    public Task Ping(object data)
     {
       return Clients.Caller.SendAsync("Pong");
     }
