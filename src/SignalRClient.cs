@@ -96,9 +96,6 @@ namespace SignalR.Client
           {
             await GetReconnectPolicy(StartConnectRetryConnect, StartConnectRetryInterval, options).ExecuteAsync(() => ConnectInnerAsync(cancellationToken));
           }
-          // This runs after every successful call. A second call on an already built connection
-          // adds the same handler again, and then one close starts several reconnects.
-          _connection.Closed += OnDisconnectedAsync;
         }
         finally
         {
@@ -217,6 +214,7 @@ namespace SignalR.Client
           msgOptions.SerializerOptions = MessagePackSerializerOptions.Standard.WithResolver(StandardResolver.Instance);
         });
       _connection = builder.Build();
+      _connection.Closed += OnDisconnectedAsync;
       // Built only once, with the options of the first build. Later calls reuse it even if the
       // options differ.
       _reconnectPolicy ??= GetReconnectPolicy(_connectParams.MaxRetryCount, TimeSpan.FromSeconds(_connectParams.ConnectionRetryIntervalSecond), options);

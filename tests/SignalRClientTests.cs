@@ -126,6 +126,26 @@ namespace SignalR.Client.Tests
     }
 
     [Fact]
+    public async Task HandlesOneCloseOnceAfterReconnectingByHand()
+    {
+      await using var service = await TestService.StartAsync(Token);
+      var client = await ConnectAsync(Params(service.Uri), TokenFactory);
+      await client.DisconnectAsync();
+      await _disconnected.Task.WaitAsync(Wait);
+      await client.ConnectAsync();
+
+      await service.StopAsync();
+      await service.StartAgainAsync();
+      await WaitUntilAsync(() => _connects == 3);
+
+      Assert.True(client.IsConnected);
+      Assert.Equal(2, _disconnects);
+      await client.DisposeAsync();
+      await Task.Delay(TimeSpan.FromSeconds(1));
+      Assert.Equal(2, _disconnects);
+    }
+
+    [Fact]
     public async Task StaysDisconnectedAndDropsSendsAfterDisconnect()
     {
       await using var service = await TestService.StartAsync(Token);
