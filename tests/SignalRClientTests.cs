@@ -138,6 +138,7 @@ namespace SignalR.Client.Tests
       await service.StartAgainAsync();
       await WaitUntilAsync(() => _connects == 3);
 
+      // One close came from DisconnectAsync and one from the restart.
       Assert.True(client.IsConnected);
       Assert.Equal(2, _disconnects);
       await client.DisposeAsync();
