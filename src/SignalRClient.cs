@@ -285,6 +285,9 @@ namespace SignalR.Client
       await SemaphoreConnection.WaitAsync(cancellationToken);
       try
       {
+        // Another connect or reconnect may have started the connection while this one waited.
+        if (_connection.State == HubConnectionState.Connected)
+          return;
         await _connection.StartAsync(cancellationToken);
         _connectParams.AfterSuccessConnectHandler?.Invoke(this);
         // Cleared only after a successful start, so a failed reconnect keeps an earlier user

@@ -126,6 +126,31 @@ namespace SignalR.Client.Tests
     }
 
     [Fact]
+    public async Task ConnectingByHandDuringTheReconnectEndsWithoutATimeout()
+    {
+      await using var service = await TestService.StartAsync(Token);
+      var timeouts = 0;
+      Task connecting = null;
+      var connectParams = new SignalRConnectParams(service.Uri, "client", TimeSpan.FromSeconds(1),
+                                                   connectionErrorHandler: _ =>
+                                                   {
+                                                     Interlocked.Increment(ref timeouts);
+                                                     return Task.CompletedTask;
+                                                   },
+                                                   disconnectEventHandler: (sender, _) => connecting = ((SignalRClient)sender).ConnectAsync());
+      await using var client = await ConnectAsync(connectParams, TokenFactory);
+
+      await service.StopAsync();
+      await WaitUntilAsync(() => connecting != null);
+      await service.StartAgainAsync();
+
+      // The close handler's reconnect comes up first; the connect made by hand retries after 5 s.
+      await connecting.WaitAsync(TimeSpan.FromSeconds(15));
+      Assert.True(client.IsConnected);
+      Assert.Equal(0, timeouts);
+    }
+
+    [Fact]
     public async Task HandlesOneCloseOnceAfterReconnectingByHand()
     {
       await using var service = await TestService.StartAsync(Token);
