@@ -233,7 +233,7 @@ namespace SignalR.Client
                                                                                                                  if (_connectParams.OnUnauthorizedAccessHandler != null)
                                                                                                                  {
                                                                                                                    await _connectParams.OnUnauthorizedAccessHandler(this);
-                                                                                                                   var ct = new CancellationTokenSource(TimeSpan.FromSeconds(60));
+                                                                                                                   using var ct = new CancellationTokenSource(TimeSpan.FromSeconds(60));
                                                                                                                    var currentAccessToken = await _accessTokenFactory(ct.Token);
                                                                                                                    _currentAccessToken = currentAccessToken;
                                                                                                                  }
