@@ -23,7 +23,7 @@ namespace SignalR.Client
   /// </summary>
   public sealed class SignalRClient : IAsyncDisposable
   {
-    private const int StartConnectRetryConnect = 3;
+    private const int StartConnectRetryCount = 3;
 
     private static readonly TimeSpan StartConnectRetryInterval = TimeSpan.FromSeconds(5);
     /// <summary>
@@ -94,7 +94,7 @@ namespace SignalR.Client
           }
           if (_connection.State == HubConnectionState.Disconnected)
           {
-            await GetReconnectPolicy(StartConnectRetryConnect, StartConnectRetryInterval, options).ExecuteAsync(() => ConnectInnerAsync(cancellationToken));
+            await GetReconnectPolicy(StartConnectRetryCount, StartConnectRetryInterval, options).ExecuteAsync(() => ConnectInnerAsync(cancellationToken));
           }
         }
         finally
