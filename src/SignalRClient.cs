@@ -44,7 +44,7 @@ namespace SignalR.Client
     private AsyncPolicy _reconnectPolicy;
     private AsyncPolicy _tokenExpiredPolicy;
     private bool _isDisconnected;
-    private int _connectCounter;
+    private int _isConnecting;
 
     public SignalRClient(SignalRConnectParams connectParams, Func<CancellationToken, Task<string>> accessTokenFactory)
     {
@@ -82,7 +82,7 @@ namespace SignalR.Client
     {
       // A call that arrives while another connect is running returns at once, without waiting for
       // it to finish.
-      if (Interlocked.Exchange(ref _connectCounter, 1) == 0)
+      if (Interlocked.Exchange(ref _isConnecting, 1) == 0)
       {
         try
         {
@@ -99,7 +99,7 @@ namespace SignalR.Client
         }
         finally
         {
-          Interlocked.Exchange(ref _connectCounter, 0);
+          Interlocked.Exchange(ref _isConnecting, 0);
         }
       }
     }
