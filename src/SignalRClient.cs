@@ -163,14 +163,14 @@ namespace SignalR.Client
           await _connection.SendAsync(methodName, data, cancellationToken);
           sended = true;
         }
-        catch (Exception ct)
+        catch (Exception ex)
         {
           // Reconnects only when the connection dropped on its own. A user disconnect, a
           // cancellation, a timeout, or an error while still connected is rethrown. After a
           // reconnect the send is tried again, up to MaxRetryCount attempts in all.
           if (_connection.State == HubConnectionState.Disconnected && !_isDisconnected)
           {
-            if (!cancellationToken.IsCancellationRequested && ct.InnerException is not TimeoutException)
+            if (!cancellationToken.IsCancellationRequested && ex.InnerException is not TimeoutException)
               await ReconnectAsync(cancellationToken);
             else
               throw;
