@@ -234,8 +234,7 @@ namespace SignalR.Client
                                                                                                                  {
                                                                                                                    await _connectParams.OnUnauthorizedAccessHandler(this);
                                                                                                                    using var ct = new CancellationTokenSource(TimeSpan.FromSeconds(60));
-                                                                                                                   var currentAccessToken = await _accessTokenFactory(ct.Token);
-                                                                                                                   _currentAccessToken = currentAccessToken;
+                                                                                                                   _currentAccessToken = await _accessTokenFactory(ct.Token);
                                                                                                                  }
                                                                                                                });
       // Skips unauthorized failures, which the outer policy handles, and skips cancellations.
