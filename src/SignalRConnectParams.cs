@@ -44,7 +44,6 @@ namespace SignalR.Client
       AfterSuccessConnectHandler = afterSuccessConnectHandler;
       OnUnauthorizedAccessHandler = onUnauthorizedAccessHandler;
       OnDisconnectEventHandler = disconnectEventHandler;
-      UseJsonFormatter = useJsonFormatter;
       HttpMessageHandlerFactory = httpMessageHandlerFactory;
     }
 
